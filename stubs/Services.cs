@@ -46,9 +46,11 @@ namespace Maps.Plugins.Interfaces.Services
     {
         private static PerseusProject Project => MapsServices.GetService<IProjectService>().CurrentProject;
 
+        /// <summary>Creates a group with its path and adds it to the parent group, or to the top-level groups.</summary>
         public ILayerGroup CreateLayerGroup(string displayName, ILayerGroup parentGroup)
         {
             var group = new LayerGroup(displayName);
+            Project.UpdateProjectFileSystemPath(Group(parentGroup), group);
             Add(group, parentGroup, -1);
             return (ILayerGroup)group.CreateAdapter();
         }
@@ -78,11 +80,14 @@ namespace Maps.Plugins.Interfaces.Services
             Project.RemoveLayer(((LayerAdapter)layer).Layer);
         }
 
-        /// <summary>Gives the layer its path in the group, then adds it there.</summary>
+        private static Rendario.Applications.Perseus.ILayerGroup Group(ILayerGroup adapter)
+        {
+            return (Rendario.Applications.Perseus.ILayerGroup)((LayerAdapter)adapter)?.Layer;
+        }
+
         private static void Add(Layer layer, ILayerGroup targetGroup, int index)
         {
-            var group = (Rendario.Applications.Perseus.ILayerGroup)((LayerAdapter)targetGroup)?.Layer;
-            Project.UpdateProjectFileSystemPath(group, layer);
+            Rendario.Applications.Perseus.ILayerGroup group = Group(targetGroup);
             if (group == null)
                 Project.LayerGroups.Insert(index < 0 ? Project.LayerGroups.Count : index, (LayerGroup)layer);
             else
