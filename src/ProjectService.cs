@@ -1031,6 +1031,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
         public void CopyProjectToAnotherLocation(string sourceDirectory, string targetDirectory)
         {
             //Now Create all of the directories
+            Directory.CreateDirectory(targetDirectory);
             foreach (string dirPath in Directory.GetDirectories(sourceDirectory, "*",
                 SearchOption.AllDirectories))
                 Directory.CreateDirectory(dirPath.Replace(sourceDirectory, targetDirectory));

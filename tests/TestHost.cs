@@ -36,6 +36,12 @@ namespace Rendario.Applications.Perseus.Tests
         /// <summary>Opens the project in the background and waits for ProjectLoadInBackgroundFinished.</summary>
         public Exception LoadInBackground(string projectFolder)
         {
+            return InBackground(() => Projects.LoadProjectInBackground(projectFolder));
+        }
+
+        /// <summary>Starts a background load or import and waits for ProjectLoadInBackgroundFinished.</summary>
+        public Exception InBackground(Action start)
+        {
             Exception error = null;
             using (var finished = new ManualResetEventSlim())
             {
@@ -47,7 +53,7 @@ namespace Rendario.Applications.Perseus.Tests
                 Projects.ProjectLoadInBackgroundFinished += onFinished;
                 try
                 {
-                    Projects.LoadProjectInBackground(projectFolder);
+                    start();
                     Assert.True(finished.Wait(TimeSpan.FromSeconds(30)), "the background load did not finish");
                 }
                 finally
