@@ -256,20 +256,14 @@ namespace Rendario.Applications.Perseus.Project
         public bool IsDirty { get; set; }
     }
 
+    /// <summary>A named part of a multi-channel layer that raises PropertyChanged with itself as sender.</summary>
     [DataContract]
-    public class ChannelDefinition : IChannelDefinition
+    public abstract class ChannelItem : INotifyPropertyChanged
     {
-        [DataMember(Name = "Guid")]
-        private Guid guid = Guid.NewGuid();
         [DataMember(Name = "Name")]
         private string name;
 
         public event PropertyChangedEventHandler PropertyChanged;
-
-        public Guid Guid => guid;
-
-        [DataMember]
-        public Histogram Histogram { get; set; }
 
         public string Name
         {
@@ -282,21 +276,21 @@ namespace Rendario.Applications.Perseus.Project
         }
     }
 
-    public class ChannelGroup : IChannelGroup
+    [DataContract]
+    public class ChannelDefinition : ChannelItem, IChannelDefinition
     {
-        private string name;
+        [DataMember(Name = "Guid")]
+        private Guid guid = Guid.NewGuid();
 
-        public event PropertyChangedEventHandler PropertyChanged;
+        public Guid Guid => guid;
 
-        public string Name
-        {
-            get { return name; }
-            set
-            {
-                name = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Name)));
-            }
-        }
+        [DataMember]
+        public Histogram Histogram { get; set; }
+    }
+
+    /// <summary>The application's channel groups are runtime state: not saved with the project.</summary>
+    public class ChannelGroup : ChannelItem, IChannelGroup
+    {
     }
 
     [DataContract]

@@ -180,40 +180,35 @@ namespace Rendario.Applications.Perseus.Interfaces
         public LargeImageLayer LargeImageLayer => ChangedLayer;
     }
 
-    public class PreviewLayerChangedEventArgs : EventArgs
+    /// <summary>Base of the watcher's "property of an item changed" arguments.</summary>
+    public abstract class ItemPropertyChangedEventArgs<T> : EventArgs
     {
-        public PreviewLayerChangedEventArgs(PreviewLayer previewLayer, string propertyName)
+        protected ItemPropertyChangedEventArgs(T item, string propertyName)
         {
-            PreviewLayer = previewLayer;
+            Item = item;
             PropertyName = propertyName;
         }
 
-        public PreviewLayer PreviewLayer { get; private set; }
+        protected T Item { get; private set; }
         public string PropertyName { get; private set; }
     }
 
-    public class HolderChangedEventArgs : EventArgs
+    public class PreviewLayerChangedEventArgs : ItemPropertyChangedEventArgs<PreviewLayer>
     {
-        public HolderChangedEventArgs(HolderLayer holder, string propertyName)
-        {
-            Holder = holder;
-            PropertyName = propertyName;
-        }
-
-        public HolderLayer Holder { get; private set; }
-        public string PropertyName { get; private set; }
+        public PreviewLayerChangedEventArgs(PreviewLayer previewLayer, string propertyName) : base(previewLayer, propertyName) { }
+        public PreviewLayer PreviewLayer => Item;
     }
 
-    public class TileChangedEventArgs : EventArgs
+    public class HolderChangedEventArgs : ItemPropertyChangedEventArgs<HolderLayer>
     {
-        public TileChangedEventArgs(TileData tile, string propertyName)
-        {
-            Tile = tile;
-            PropertyName = propertyName;
-        }
+        public HolderChangedEventArgs(HolderLayer holder, string propertyName) : base(holder, propertyName) { }
+        public HolderLayer Holder => Item;
+    }
 
-        public TileData Tile { get; private set; }
-        public string PropertyName { get; private set; }
+    public class TileChangedEventArgs : ItemPropertyChangedEventArgs<TileData>
+    {
+        public TileChangedEventArgs(TileData tile, string propertyName) : base(tile, propertyName) { }
+        public TileData Tile => Item;
     }
 
     public class TilesQueuedStateInvalidatedEventArgs : EventArgs
@@ -226,31 +221,26 @@ namespace Rendario.Applications.Perseus.Interfaces
         public TileLayer TileLayer { get; private set; }
     }
 
-    public class ChannelPropertyChangedEventArgs : EventArgs
+    /// <summary>A property of a channel or channel group changed; Layer is the layer that holds it.</summary>
+    public abstract class ChannelItemPropertyChangedEventArgs<T> : ItemPropertyChangedEventArgs<T>
     {
-        public ChannelPropertyChangedEventArgs(IMultiChannelVisibleLayer layer, IChannelDefinition channel, string propertyName)
+        protected ChannelItemPropertyChangedEventArgs(IMultiChannelVisibleLayer layer, T item, string propertyName) : base(item, propertyName)
         {
             Layer = layer;
-            Channel = channel;
-            PropertyName = propertyName;
         }
 
         public IMultiChannelVisibleLayer Layer { get; private set; }
-        public IChannelDefinition Channel { get; private set; }
-        public string PropertyName { get; private set; }
     }
 
-    public class ChannelGroupPropertyChangedEventArgs : EventArgs
+    public class ChannelPropertyChangedEventArgs : ChannelItemPropertyChangedEventArgs<IChannelDefinition>
     {
-        public ChannelGroupPropertyChangedEventArgs(IMultiChannelVisibleLayer layer, IChannelGroup channelGroup, string propertyName)
-        {
-            Layer = layer;
-            ChannelGroup = channelGroup;
-            PropertyName = propertyName;
-        }
+        public ChannelPropertyChangedEventArgs(IMultiChannelVisibleLayer layer, IChannelDefinition channel, string propertyName) : base(layer, channel, propertyName) { }
+        public IChannelDefinition Channel => Item;
+    }
 
-        public IMultiChannelVisibleLayer Layer { get; private set; }
-        public IChannelGroup ChannelGroup { get; private set; }
-        public string PropertyName { get; private set; }
+    public class ChannelGroupPropertyChangedEventArgs : ChannelItemPropertyChangedEventArgs<IChannelGroup>
+    {
+        public ChannelGroupPropertyChangedEventArgs(IMultiChannelVisibleLayer layer, IChannelGroup channelGroup, string propertyName) : base(layer, channelGroup, propertyName) { }
+        public IChannelGroup ChannelGroup => Item;
     }
 }

@@ -20,6 +20,14 @@ namespace Rendario.Applications.Perseus.Tests
             return layer;
         }
 
+        /// <summary>Adds a group holding a tile layer with the channels to the project.</summary>
+        private static ChannelDefinition[] Channels(PerseusProject project, string layerName, int channels)
+        {
+            var group = new LayerGroup("Group of " + layerName);
+            project.LayerGroups.Add(group);
+            return AddTileLayer(group, layerName, channels).ChannelDefinitions.ToArray();
+        }
+
         private static Histogram WithCounts(int intensity, long count)
         {
             Histogram histogram = Histogram.Create16Bit(ushort.MaxValue);
@@ -40,10 +48,7 @@ namespace Rendario.Applications.Perseus.Tests
             {
                 HistogramService histograms = test.Host.HistogramService;
                 PerseusProject project = test.Create("Histograms");
-                var group = new LayerGroup("Group");
-                project.LayerGroups.Add(group);
-                Guid[] channels = new[] { AddTileLayer(group, "First", 2), AddTileLayer(group, "Second", 2) }
-                    .SelectMany(layer => layer.ChannelDefinitions).Select(channel => channel.Guid).ToArray();
+                Guid[] channels = Channels(project, "First", 2).Concat(Channels(project, "Second", 2)).Select(channel => channel.Guid).ToArray();
                 for (int i = 0; i < channels.Length; i++)
                     Assert.True(histograms.RegisterHistogram(channels[i], WithCounts(100 * (i + 1), i + 1)));
                 test.Projects.SaveProject(false);
@@ -93,9 +98,7 @@ namespace Rendario.Applications.Perseus.Tests
             {
                 HistogramService histograms = test.Host.HistogramService;
                 PerseusProject project = test.Create("Histograms");
-                var group = new LayerGroup("Group");
-                project.LayerGroups.Add(group);
-                ChannelDefinition[] channels = AddTileLayer(group, "Tiles", 3).ChannelDefinitions.ToArray();
+                ChannelDefinition[] channels = Channels(project, "Tiles", 3);
                 Histogram held = WithCounts(7, 7);
                 channels[0].Histogram = held;
                 histograms.RegisterHistogram(channels[1].Guid, WithCounts(1, 1));
@@ -136,9 +139,7 @@ namespace Rendario.Applications.Perseus.Tests
             {
                 HistogramService histograms = test.Host.HistogramService;
                 PerseusProject project = test.Create("Histograms");
-                var group = new LayerGroup("Group");
-                project.LayerGroups.Add(group);
-                ChannelDefinition[] channels = AddTileLayer(group, "Tiles", 2).ChannelDefinitions.ToArray();
+                ChannelDefinition[] channels = Channels(project, "Tiles", 2);
                 histograms.RegisterHistogram(channels[0].Guid, WithCounts(5, 5));
                 histograms.SerializeContent(project).Wait();
                 histograms.Clear();
