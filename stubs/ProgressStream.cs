@@ -52,6 +52,7 @@ namespace Maps.Common.Various
 
         public override void Flush()
         {
+            innerStream.Flush();
         }
 
         public override long Seek(long offset, SeekOrigin origin)
