@@ -125,61 +125,6 @@ namespace Rendario.Applications.Perseus.Interfaces
         public bool Selected { get; set; }
     }
 
-    /// <summary>Base of the watcher's "layer property changed" arguments.</summary>
-    public abstract class LayerPropertyChangedEventArgs<T> : EventArgs
-    {
-        protected LayerPropertyChangedEventArgs(T layer, PropertyChangedEventArgs propertyChangedEventArgs)
-        {
-            ChangedLayer = layer;
-            PropertyChangedEventArgs = propertyChangedEventArgs;
-        }
-
-        protected T ChangedLayer { get; private set; }
-        public PropertyChangedEventArgs PropertyChangedEventArgs { get; private set; }
-    }
-
-    public class GroupPropertyChangedEventArgs : LayerPropertyChangedEventArgs<LayerGroup>
-    {
-        public GroupPropertyChangedEventArgs(LayerGroup layerGroup, PropertyChangedEventArgs e) : base(layerGroup, e) { }
-        public LayerGroup LayerGroup => ChangedLayer;
-    }
-
-    public class TileLayerChangedEventArgs : LayerPropertyChangedEventArgs<TileLayer>
-    {
-        public TileLayerChangedEventArgs(TileLayer tileLayer, PropertyChangedEventArgs e) : base(tileLayer, e) { }
-        public TileLayer TileLayer => ChangedLayer;
-    }
-
-    public class AnnotationLayerChangedEventArgs : LayerPropertyChangedEventArgs<AnnotationLayer>
-    {
-        public AnnotationLayerChangedEventArgs(AnnotationLayer annotationLayer, PropertyChangedEventArgs e) : base(annotationLayer, e) { }
-        public AnnotationLayer AnnotationLayer => ChangedLayer;
-    }
-
-    public class MeasurementLayerChangedEventArgs : LayerPropertyChangedEventArgs<MeasurementLayer>
-    {
-        public MeasurementLayerChangedEventArgs(MeasurementLayer measurementLayer, PropertyChangedEventArgs e) : base(measurementLayer, e) { }
-        public MeasurementLayer MeasurementLayer => ChangedLayer;
-    }
-
-    public class ImageLayerChangedEventArgs : LayerPropertyChangedEventArgs<ImageLayer>
-    {
-        public ImageLayerChangedEventArgs(ImageLayer imageLayer, PropertyChangedEventArgs e) : base(imageLayer, e) { }
-        public ImageLayer ImageLayer => ChangedLayer;
-    }
-
-    public class ImagePyramidLayerChangedEventArgs : LayerPropertyChangedEventArgs<ImagePyramidLayer>
-    {
-        public ImagePyramidLayerChangedEventArgs(ImagePyramidLayer pyramidLayer, PropertyChangedEventArgs e) : base(pyramidLayer, e) { }
-        public ImagePyramidLayer PyramidLayer => ChangedLayer;
-    }
-
-    public class LargeImageLayerChangedEventArgs : LayerPropertyChangedEventArgs<LargeImageLayer>
-    {
-        public LargeImageLayerChangedEventArgs(LargeImageLayer largeImageLayer, PropertyChangedEventArgs e) : base(largeImageLayer, e) { }
-        public LargeImageLayer LargeImageLayer => ChangedLayer;
-    }
-
     /// <summary>Base of the watcher's "property of an item changed" arguments.</summary>
     public abstract class ItemPropertyChangedEventArgs<T> : EventArgs
     {
@@ -191,6 +136,59 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         protected T Item { get; private set; }
         public string PropertyName { get; private set; }
+    }
+
+    /// <summary>Base of the watcher's "layer property changed" arguments.</summary>
+    public abstract class LayerPropertyChangedEventArgs<T> : ItemPropertyChangedEventArgs<T>
+    {
+        protected LayerPropertyChangedEventArgs(T layer, PropertyChangedEventArgs propertyChangedEventArgs) : base(layer, propertyChangedEventArgs.PropertyName)
+        {
+            PropertyChangedEventArgs = propertyChangedEventArgs;
+        }
+
+        public PropertyChangedEventArgs PropertyChangedEventArgs { get; private set; }
+    }
+
+    public class GroupPropertyChangedEventArgs : LayerPropertyChangedEventArgs<LayerGroup>
+    {
+        public GroupPropertyChangedEventArgs(LayerGroup layerGroup, PropertyChangedEventArgs e) : base(layerGroup, e) { }
+        public LayerGroup LayerGroup => Item;
+    }
+
+    public class TileLayerChangedEventArgs : LayerPropertyChangedEventArgs<TileLayer>
+    {
+        public TileLayerChangedEventArgs(TileLayer tileLayer, PropertyChangedEventArgs e) : base(tileLayer, e) { }
+        public TileLayer TileLayer => Item;
+    }
+
+    public class AnnotationLayerChangedEventArgs : LayerPropertyChangedEventArgs<AnnotationLayer>
+    {
+        public AnnotationLayerChangedEventArgs(AnnotationLayer annotationLayer, PropertyChangedEventArgs e) : base(annotationLayer, e) { }
+        public AnnotationLayer AnnotationLayer => Item;
+    }
+
+    public class MeasurementLayerChangedEventArgs : LayerPropertyChangedEventArgs<MeasurementLayer>
+    {
+        public MeasurementLayerChangedEventArgs(MeasurementLayer measurementLayer, PropertyChangedEventArgs e) : base(measurementLayer, e) { }
+        public MeasurementLayer MeasurementLayer => Item;
+    }
+
+    public class ImageLayerChangedEventArgs : LayerPropertyChangedEventArgs<ImageLayer>
+    {
+        public ImageLayerChangedEventArgs(ImageLayer imageLayer, PropertyChangedEventArgs e) : base(imageLayer, e) { }
+        public ImageLayer ImageLayer => Item;
+    }
+
+    public class ImagePyramidLayerChangedEventArgs : LayerPropertyChangedEventArgs<ImagePyramidLayer>
+    {
+        public ImagePyramidLayerChangedEventArgs(ImagePyramidLayer pyramidLayer, PropertyChangedEventArgs e) : base(pyramidLayer, e) { }
+        public ImagePyramidLayer PyramidLayer => Item;
+    }
+
+    public class LargeImageLayerChangedEventArgs : LayerPropertyChangedEventArgs<LargeImageLayer>
+    {
+        public LargeImageLayerChangedEventArgs(LargeImageLayer largeImageLayer, PropertyChangedEventArgs e) : base(largeImageLayer, e) { }
+        public LargeImageLayer LargeImageLayer => Item;
     }
 
     public class PreviewLayerChangedEventArgs : ItemPropertyChangedEventArgs<PreviewLayer>
