@@ -230,9 +230,15 @@ namespace Rendario.Applications.Perseus.ProjectManager
         {
             var rootDirectory = targetProject.MetaDataLocation;
 
-            if (histogramDictionary.ContainsKey(sourceGuid))
+            Histogram histogram;
+            bool found;
+            lock (histogramDictionary)
             {
-                var histogram = histogramDictionary[sourceGuid];
+                found = histogramDictionary.TryGetValue(sourceGuid, out histogram);
+            }
+
+            if (found)
+            {
                 var directoryPath = Path.Combine(rootDirectory, targetGuid.ToString("D"));
                 if (!Directory.Exists(directoryPath))
                 {
@@ -244,24 +250,36 @@ namespace Rendario.Applications.Perseus.ProjectManager
                 var filepath = Path.Combine(directoryPath, histogramFile);
                 var backupFile = filepath + "backup";
 
-                using (var fs = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
+                try
                 {
-                    DataContractSerializer.Serialize(fs, histogram);
-                    fs.Flush();
-                    // The stream must be closed before the temp file is moved; later Dispose on a
-                    // closed stream does nothing.
-                    fs.Close();
-
-                    if (File.Exists(backupFile))
+                    using (var fs = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
                     {
-                        File.Delete(backupFile);
-                    }
+                        DataContractSerializer.Serialize(fs, histogram);
+                        fs.Flush();
+                        // The stream must be closed before the temp file is moved; later Dispose on
+                        // a closed stream does nothing.
+                        fs.Close();
 
-                    if (File.Exists(filepath))
-                    {
-                        File.Move(filepath, backupFile);
+                        if (File.Exists(backupFile))
+                        {
+                            File.Delete(backupFile);
+                        }
+
+                        if (File.Exists(filepath))
+                        {
+                            File.Move(filepath, backupFile);
+                        }
+                        File.Move(tempFile, filepath);
                     }
-                    File.Move(tempFile, filepath);
+                }
+                finally
+                {
+                    // The temp file is left behind only when writing or a move failed; it is
+                    // always removed here.
+                    if (File.Exists(tempFile))
+                    {
+                        File.Delete(tempFile);
+                    }
                 }
                 return true;
             }
@@ -319,23 +337,35 @@ namespace Rendario.Applications.Perseus.ProjectManager
                 var backupFile = filepath + "backup";
                 var tempFile = Path.GetTempFileName();
 
-                using (var fs = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
+                try
                 {
-                    DataContractSerializer.Serialize(fs, kvp.Value);
-                    fs.Flush();
-                    fs.Close();
-                }
+                    using (var fs = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
+                    {
+                        DataContractSerializer.Serialize(fs, kvp.Value);
+                        fs.Flush();
+                        fs.Close();
+                    }
 
-                if (File.Exists(backupFile))
-                {
-                    File.Delete(backupFile);
-                }
+                    if (File.Exists(backupFile))
+                    {
+                        File.Delete(backupFile);
+                    }
 
-                if (File.Exists(filepath))
-                {
-                    File.Move(filepath, backupFile);
+                    if (File.Exists(filepath))
+                    {
+                        File.Move(filepath, backupFile);
+                    }
+                    File.Move(tempFile, filepath);
                 }
-                File.Move(tempFile, filepath);
+                finally
+                {
+                    // The temp file is left behind only when writing or a move failed; it is
+                    // always removed here.
+                    if (File.Exists(tempFile))
+                    {
+                        File.Delete(tempFile);
+                    }
+                }
 
                 // Cleared only after the file is in place; a failure earlier leaves the histogram
                 // dirty, so the next save tries again.
@@ -349,8 +379,12 @@ namespace Rendario.Applications.Perseus.ProjectManager
 
             // Swaps in a new list so Guids queued during deletion wait for the next save instead
             // of changing the list being iterated.
-            var tempList = dataToDelete;
-            dataToDelete = new List<Guid>();
+            List<Guid> tempList;
+            lock (histogramDictionary)
+            {
+                tempList = dataToDelete;
+                dataToDelete = new List<Guid>();
+            }
 
             foreach (var guid in tempList)
             {
@@ -429,9 +463,9 @@ namespace Rendario.Applications.Perseus.ProjectManager
                     }
                     return (KeyValuePair<Guid, Histogram>?)new KeyValuePair<Guid, Histogram>(channelGuid, aHistogram);
                 }
-                catch (IOException ex)
+                catch (Exception ex) when (ex is IOException || ex is System.Runtime.Serialization.SerializationException)
                 {
-                    // histogram.xml could not be opened
+                    // histogram.xml could not be opened or deserialized
                     Properties.Log.Error("Cannot open or deserialize histogram.", ex);
                 }
 
@@ -448,7 +482,11 @@ namespace Rendario.Applications.Perseus.ProjectManager
                 if (kvp.HasValue)
                 {
                     // Indexer assignment replaces an existing entry instead of throwing like Add.
-                    tempDict[kvp.Value.Key] = kvp.Value.Value;
+                    // tempDict is the shared dictionary, so it is written under its lock.
+                    lock (histogramDictionary)
+                    {
+                        tempDict[kvp.Value.Key] = kvp.Value.Value;
+                    }
                 }
 
                 currentCount += 1;

@@ -154,6 +154,34 @@ namespace Rendario.Applications.Perseus.Tests
         }
 
         [Fact]
+        public void LoadKeepsEveryHistogramWhileChannelsAreRegisteredAndUnregisteredMeanwhile()
+        {
+            using (var test = new TestHost())
+            {
+                HistogramService histograms = test.Host.HistogramService;
+                PerseusProject project = test.Create("Histograms");
+                ChannelDefinition[] channels = Channels(project, "Tiles", 1000);
+                foreach (ChannelDefinition channel in channels)
+                    channel.Histogram = Histogram.Create16Bit(1);
+                Assert.True(histograms.SerializeContent(project).Result);
+                histograms.Clear();
+                Guid[] others = Enumerable.Range(0, 100).Select(i => Guid.NewGuid()).ToArray();
+
+                var load = histograms.DeserializeContent(project);
+                while (!load.IsCompleted)
+                {
+                    foreach (Guid other in others)
+                        histograms.RegisterHistogram(other, Histogram.Create16Bit(1));
+                    foreach (Guid other in others)
+                        histograms.UnregisterHistogram(other);
+                }
+
+                Assert.True(load.Result);
+                Assert.All(channels, channel => Assert.NotNull(histograms.GetHistogram(channel.Guid)));
+            }
+        }
+
+        [Fact]
         public void UnregisteringAGroupUnregistersTheChannelsOfEveryLayerUnderIt()
         {
             using (var test = new TestHost())
