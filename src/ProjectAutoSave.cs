@@ -72,8 +72,11 @@ namespace Rendario.Applications.Perseus.ProjectManager
 
 		public void Dispose()
 		{
-			disposed = true;
-			timer.Dispose();
+			lock (sync)
+			{
+				disposed = true;
+				timer.Dispose();
+			}
 		}
 
 		readonly IProjectManager projectManager;

@@ -93,13 +93,16 @@ namespace Rendario.Applications.Perseus.ProjectManager
         }
 
         /// <summary>
-        /// A callback already running may still finish after Dispose; the disposed flag stops
-        /// callbacks that start afterwards.
+        /// Waits for a callback already running to finish; the disposed flag stops callbacks that
+        /// start afterwards.
         /// </summary>
         public void Dispose()
         {
-            disposed = true;
-            lockTimer.Dispose();
+            lock (sync)
+            {
+                disposed = true;
+                lockTimer.Dispose();
+            }
         }
     }
 }
