@@ -160,8 +160,20 @@ namespace Rendario.Applications.Perseus.ProjectManager
 
             // The version check runs synchronously on the caller thread even for a background
             // read. A file without a projectVersion element yields null, and null compares as
-            // lower than any Version, so it is rejected as unsupported.
-            if (ReadProjectVersion() < PerseusProject.LastSupportedProjectVersion)
+            // lower than any Version, so it is rejected as unsupported. A file that cannot be
+            // read or parsed is reported as an error like any other failed read.
+            Version version;
+            try
+            {
+                version = ReadProjectVersion();
+            }
+            catch (Exception e)
+            {
+                OnReadError(e);
+                return;
+            }
+
+            if (version < PerseusProject.LastSupportedProjectVersion)
             {
                 // The error path still raises ProjectLoadEnd and Finished, so listeners always get
                 // a closing event.
@@ -185,8 +197,6 @@ namespace Rendario.Applications.Perseus.ProjectManager
                     project = DataContractSerializer.Deserialize<PerseusProject>(progressStream, dataContractResolver);
                     fileStream.Close();
                 }
-
-                OnReadFinished();
             }
             catch (Exception e)
             {
@@ -194,7 +204,11 @@ namespace Rendario.Applications.Perseus.ProjectManager
                 // instead of being thrown, including a cancel surfacing as an exception from the
                 // stream.
                 OnReadError(e);
+                return;
             }
+
+            // Raised outside the try, so a handler that throws is not taken for a failed read.
+            OnReadFinished();
         }
 
         private void OnReadError(Exception ex)
@@ -301,9 +315,9 @@ namespace Rendario.Applications.Perseus.ProjectManager
             foreach (var file in Directory.EnumerateFiles(sourceDir))
             {
                 // Files that have no extension are moved too. The StartsWith test keeps both
-                // ".tif" and ".tiff" in place, for example a.tif and a.tiff stay while a.xml
-                // moves.
-                if (!Path.HasExtension(file) || !Path.GetExtension(file).StartsWith(".tif")) 
+                // ".tif" and ".tiff" in any case in place, for example a.tif and B.TIFF stay while
+                // a.xml moves.
+                if (!Path.HasExtension(file) || !Path.GetExtension(file).StartsWith(".tif", StringComparison.OrdinalIgnoreCase))
                 {
                     File.Move(file, Path.Combine(targetDir, Path.GetFileName(file)));
                 }

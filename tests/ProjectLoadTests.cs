@@ -150,6 +150,24 @@ namespace Rendario.Applications.Perseus.Tests
         }
 
         [Fact]
+        public void ABrokenDataFileIsReportedWhenTheLoadFinishes()
+        {
+            using (var test = new TestHost())
+            {
+                PerseusProject current = test.Create("Current");
+                string folder = Path.Combine(test.DataFolder, "Broken");
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(TestHost.DataFile(folder), "<broken");
+
+                Exception error = test.LoadInBackground(folder);
+
+                Assert.IsType<System.Xml.XmlException>(error);
+                Assert.Same(current, test.Projects.CurrentProject);
+                Assert.Null(test.LoadInBackground(current.FileSystemLocation));
+            }
+        }
+
+        [Fact]
         public void AnsweringNoWhenTheCurrentProjectCannotBeSavedKeepsIt()
         {
             using (var test = new TestHost("n\n"))
