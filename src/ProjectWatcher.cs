@@ -23,6 +23,8 @@ namespace Rendario.Applications.Perseus.ProjectManager
     private List<ILayer> suspendedLayers = new List<ILayer>();
 	private Dictionary<IChannelDefinition, IMultiChannelVisibleLayer> channel2Layer = new Dictionary<IChannelDefinition, IMultiChannelVisibleLayer>();
 	private Dictionary<IChannelGroup, IMultiChannelVisibleLayer> channelGroup2Layer = new Dictionary<IChannelGroup, IMultiChannelVisibleLayer>();
+    // the holder whose FiducialChanged is watched, so it can be unwatched when the project's holder changes
+    private HolderLayer watchedHolder;
     #endregion 
 
     #region Construction
@@ -259,6 +261,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
 
     private void WatchHolder(HolderLayer holder)
     {
+      watchedHolder = holder;
       if (holder != null)
       {
         holder.FiducialChanged += new EventHandler<EventArgs>(holder_FiducialChanged);
@@ -278,7 +281,8 @@ namespace Rendario.Applications.Perseus.ProjectManager
       if (args.PropertyName == nameof(PerseusProject.Holder))
       {
         // The holder is read after the property has already changed, so this is the new holder. It
-        // gets the FiducialChanged subscription after HolderChanged has been raised.
+        // gets the FiducialChanged subscription after HolderChanged has been raised, and the holder
+        // it replaces loses its subscription.
         HolderLayer previousHolder = projectService.CurrentProject != null ? projectService.CurrentProject.Holder : null;
         var handler = HolderChanged;
         if (handler != null)
@@ -287,6 +291,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
           // is expected to be non-null here.
           handler(this, new HolderChangedEventArgs(projectService.CurrentProject.Holder, nameof(PerseusProject.Holder)));
         }
+        this.UnwatchHolder(watchedHolder);
         this.WatchHolder(previousHolder);
       }
       if (args.PropertyName == nameof(PerseusProject.CurrentLayer))
@@ -972,18 +977,19 @@ namespace Rendario.Applications.Perseus.ProjectManager
 
     private void MultiChannelLayer_ChannelsChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
-      if (e.NewItems != null)
-      {
-        foreach (IChannelDefinition channel in e.NewItems)
-        {
-          WatchChannel(sender as IMultiChannelVisibleLayer, channel);
-        }
-      }
+      // Old items are unwatched first: a move lists the same channel in both.
       if (e.OldItems != null)
       {
         foreach (IChannelDefinition channel in e.OldItems)
         {
           UnwatchChannel(channel);
+        }
+      }
+      if (e.NewItems != null)
+      {
+        foreach (IChannelDefinition channel in e.NewItems)
+        {
+          WatchChannel(sender as IMultiChannelVisibleLayer, channel);
         }
       }
     }
@@ -1015,18 +1021,19 @@ namespace Rendario.Applications.Perseus.ProjectManager
 
     private void MultiChannelLayer_ChannelGroupsChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
-      if (e.NewItems != null)
-      {
-        foreach (IChannelGroup channelGroup in e.NewItems)
-        {
-          WatchChannelGroup(sender as IMultiChannelVisibleLayer, channelGroup);
-        }
-      }
+      // Old items are unwatched first: a move lists the same channel group in both.
       if (e.OldItems != null)
       {
         foreach (IChannelGroup channelGroup in e.OldItems)
         {
           UnwatchChannelGroup(channelGroup);
+        }
+      }
+      if (e.NewItems != null)
+      {
+        foreach (IChannelGroup channelGroup in e.NewItems)
+        {
+          WatchChannelGroup(sender as IMultiChannelVisibleLayer, channelGroup);
         }
       }
     }

@@ -145,8 +145,11 @@ namespace Rendario.Applications.Perseus.Tests
 
                 dapi.Name = "Hoechst";
                 tiles.ChannelDefinitions.Add(added);
+                tiles.ChannelDefinitions.Move(1, 0);
                 added.Name = "FITC";
                 tiles.ChannelGroups.Add(group);
+                tiles.ChannelGroups.Add(new ChannelGroup());
+                tiles.ChannelGroups.Move(0, 1);
                 group.Name = "Fluorescence";
                 tiles.ChannelDefinitions.Remove(dapi);
                 dapi.Name = "Gone";
