@@ -567,6 +567,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
                 Log.Write("Loading project " + path, LogSeverity.Debug, "Developer2", "ProjectManager");
                 PerseusProject project = ReadProject(path);
                 project.InitializeContent();
+                MoveToTopInProjectHistory(project);
                 CurrentProject = project;
 
                 // load plugins content
@@ -712,6 +713,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
                             {
                                 projectReader.ProjectLoadProgressChanged -= onReaderProgress;
                                 projectReader.Finished -= onFinished;
+                                projectReader.Dispose();
                                 this.projectReader = null;
                                 OnProjectLoadEnd(projectPath);
                                 OnProjectLoadInBackgroundFinished(ex);

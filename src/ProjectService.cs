@@ -614,7 +614,8 @@ namespace Rendario.Applications.Perseus.ProjectManager
         }
 
         /// <summary>
-        /// Loads a project from file and makes it the current project.
+        /// Loads a project from file, makes it the current project and moves it to the top of the
+        /// project history.
         /// </summary>
         /// <param name="path"></param>
         public void LoadProject(string path)
@@ -633,6 +634,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
                 // Call InitializeContent now in the same thread
                 project.InitializeContent();
 
+                MoveToTopInProjectHistory(project);
                 CurrentProject = project;
                 LoadPluginContent(project);
             }
@@ -815,6 +817,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
                                     // removes the event handlers added below
                                     projectReader.ProjectLoadProgressChanged -= onReaderProgress;
                                     projectReader.Finished -= onFinished;
+                                    projectReader.Dispose();
                                     projectReader = null;
                                     // post finish
                                     OnProjectLoadEnd(CurrentProject);
@@ -1353,8 +1356,9 @@ namespace Rendario.Applications.Perseus.ProjectManager
                         dialog.Content.Progress = (double)i++ / count * 100.0;
 
                         // History is updated without an event per item; a single list update is
-                        // raised after the loop.
-                        DeleteFromProjectHistory(info.Guid, false);
+                        // raised after the loop. The history is changed on the dispatcher thread,
+                        // where the rest of the application reads and changes it.
+                        dispatcherService.Invoke(new Action(() => DeleteFromProjectHistory(info.Guid, false)));
                         if ((!string.IsNullOrEmpty(info.FileSystemLocation)) && Directory.Exists(info.FileSystemLocation))
                         {
                             // Deletion is tried up to 5 times, 500 ms apart. Only the last failure

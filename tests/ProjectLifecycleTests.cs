@@ -201,9 +201,9 @@ namespace Rendario.Applications.Perseus.Tests
                 test.Projects.CurrentProject.Description = "New description";
                 test.Restart();
 
-                Assert.Equal(1, updates);
-                Assert.Equal(new[] { "Beta", "Alpha" }, test.Host.History.Projects.Select(p => p.DisplayName));
-                Assert.Equal("New description", test.Host.History.Projects[1].Description);
+                Assert.Equal(2, updates);
+                Assert.Equal(new[] { "Alpha", "Beta" }, test.Host.History.Projects.Select(p => p.DisplayName));
+                Assert.Equal("New description", test.Host.History.Projects[0].Description);
             }
         }
     }
