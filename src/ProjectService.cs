@@ -39,7 +39,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
         private IPerformanceLog projectLoadPerfLog;
 
         public static readonly string ProjectBackupSuffix = ".backup";
-        public int MaxPathLength { get; } = 150;
+        public int MaxPathLength { get; } = MAXPATHLENGTH;
         private IHistogramService histogramService
         {
             get { return MapsServices.GetService<IHistogramService>(); }
@@ -699,9 +699,8 @@ namespace Rendario.Applications.Perseus.ProjectManager
                             // The reader's own progress is mapped onto the first half of the bar.
                             // For example, 60% read is reported as 30%. The histogram and plugin
                             // stages later add to this value.
-                            int nextProgressPercentage = (int)(e.ProgressPercentage * 0.5);
-                            progressPercentage = nextProgressPercentage;
-                            OnProjecLoadProgressChanged(e.ProjectPath, nextProgressPercentage);
+                            progressPercentage = (int)(e.ProgressPercentage * 0.5);
+                            OnProjecLoadProgressChanged(e.ProjectPath, progressPercentage);
                         };
 
                         EventHandler<ProjectReaderFinishedEventArgs> onFinished = null;
@@ -925,55 +924,55 @@ namespace Rendario.Applications.Perseus.ProjectManager
             // means that verification of layer groups and layers are complete.
             try
             {
-                foreach (LayerGroup lg in e.NewProject.LayerGroups.ToList<LayerGroup>())
+                foreach (LayerGroup layerGroup in e.NewProject.LayerGroups.ToList<LayerGroup>())
                 {
-                    if (lg.DisplayName == "Annotations" && lg != null)
+                    if (layerGroup.DisplayName == "Annotations" && layerGroup != null)
                     {
                         // "Upgrade"
-                        ((ILayerPermissionUpgrade)lg).UpgradePermissions();
+                        ((ILayerPermissionUpgrade)layerGroup).UpgradePermissions();
                     }
 
-                    if (lg.DisplayName == "Preview Layer")
+                    if (layerGroup.DisplayName == "Preview Layer")
                     {
-                        if (lg != null)
+                        if (layerGroup != null)
                         {
                             // "Upgrade"
-                            ((ILayerPermissionUpgrade)lg).UpgradePermissions();
+                            ((ILayerPermissionUpgrade)layerGroup).UpgradePermissions();
                         }
 
                         // A preview group whose layers include one ending in "Preview Images" is
                         // rebuilt. Each child group is recreated at the top with its layers made
                         // visible, then the old groups are deleted.
-                        if (lg.Layers.OfType<PreviewLayer>().Any(a => a.DisplayName.EndsWith("Preview Images")))
+                        if (layerGroup.Layers.OfType<PreviewLayer>().Any(a => a.DisplayName.EndsWith("Preview Images")))
                         {
                             // Layergroup is in the wrong order
-                            ILayersManagerService lms = MapsServices.GetService<ILayersManagerService>();
-                            foreach (LayerGroup lg_ in lg.Layers.OfType<LayerGroup>().ToList<LayerGroup>())
+                            ILayersManagerService layersManagerService = MapsServices.GetService<ILayersManagerService>();
+                            foreach (LayerGroup childGroup in layerGroup.Layers.OfType<LayerGroup>().ToList<LayerGroup>())
                             {
                                 // On upgrade those layers could have been invisible
-                                ((ILayerPermissionUpgrade)lg_).UpgradePermissions();
+                                ((ILayerPermissionUpgrade)childGroup).UpgradePermissions();
                                 // Layeroup should be moved as well
-                                var displayName = lg_.DisplayName;
-                                Maps.Plugins.Interfaces.ILayerGroup lg__ = lms.CreateLayerGroup(displayName, null);
+                                var displayName = childGroup.DisplayName;
+                                Maps.Plugins.Interfaces.ILayerGroup newGroup = layersManagerService.CreateLayerGroup(displayName, null);
 
-                                foreach (Rendario.Applications.Perseus.Project.ILayer l in lg_.Layers.ToList<Rendario.Applications.Perseus.Project.ILayer>())
+                                foreach (Rendario.Applications.Perseus.Project.ILayer layer in childGroup.Layers.ToList<Rendario.Applications.Perseus.Project.ILayer>())
                                 {
                                     // On upgrade those layers could have been invisible
-                                    l.Visible = true;
-                                    ((ILayerPermissionUpgrade)l).UpgradePermissions();
-                                    lms.MoveLayer(l.CreateAdapter(), lg__); 
+                                    layer.Visible = true;
+                                    ((ILayerPermissionUpgrade)layer).UpgradePermissions();
+                                    layersManagerService.MoveLayer(layer.CreateAdapter(), newGroup); 
                                 }
 
                                 // Remove old LayerGroups
-                                lms.DeleteLayer(lg_.CreateAdapter());
+                                layersManagerService.DeleteLayer(childGroup.CreateAdapter());
 
                                 // rename
-                                lg__.DisplayName = displayName;
-                                lms.MoveLayer(lg__, null, 0);
+                                newGroup.DisplayName = displayName;
+                                layersManagerService.MoveLayer(newGroup, null, 0);
                             }
 
                             // Remove old LayerGroup
-                            lms.DeleteLayer(lg.CreateAdapter());
+                            layersManagerService.DeleteLayer(layerGroup.CreateAdapter());
                         }
                     }
                 }
@@ -1009,9 +1008,9 @@ namespace Rendario.Applications.Perseus.ProjectManager
                 string newImportPath = string.Empty;
                 try
                 {
-                    string existoldPath = new DirectoryInfo(importPath).Name;
+                    string existingFolderName = new DirectoryInfo(importPath).Name;
                     newImportPath = GetProjectFolderName(displayName, importPath);
-                    if (existoldPath != displayName)
+                    if (existingFolderName != displayName)
                     {
                         Directory.Move(importPath, newImportPath);
                         importPath = newImportPath;
@@ -1353,7 +1352,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
                         dialog.Content.Description = "Deleting: " + info.DisplayName + "...";
                         // Progress shows items already finished. For example, the third of four
                         // items shows 50%.
-                        dialog.Content.Progress = (double)i++ / count * 100.0;
+                        dialog.Content.Progress = i++ / count * 100.0;
 
                         // History is updated without an event per item; a single list update is
                         // raised after the loop. The history is changed on the dispatcher thread,
@@ -1364,9 +1363,9 @@ namespace Rendario.Applications.Perseus.ProjectManager
                             // Deletion is tried up to 5 times, 500 ms apart. Only the last failure
                             // is logged and shown to the user; the loop then goes on to the next
                             // project.
-                            int iterObj = 5;
+                            int remainingAttempts = 5;
                             Exception deleteException = null;
-                            while (iterObj > 0)
+                            while (remainingAttempts > 0)
                             {
                                 try
                                 {
@@ -1375,9 +1374,9 @@ namespace Rendario.Applications.Perseus.ProjectManager
                                 }
                                 catch (Exception ex)
                                 {
-                                    iterObj--;
+                                    remainingAttempts--;
 
-                                    if (iterObj == 0)
+                                    if (remainingAttempts == 0)
                                     {
                                         deleteException = ex;
                                     }
