@@ -32,8 +32,8 @@ namespace Rendario.Applications.Perseus.ProjectManager
     {
       // Subscribe before watching the current project, so a project switch during startup is not
       // missed.
-      projectService.CurrentProjectChanging += projectManager_CurrentProjectChanging;
-      projectService.CurrentProjectChanged +=new EventHandler<CurrentProjectChangedEventArgs>(projectManager_CurrentProjectChanged);
+      projectService.CurrentProjectChanging += ProjectService_CurrentProjectChanging;
+      projectService.CurrentProjectChanged +=new EventHandler<CurrentProjectChangedEventArgs>(ProjectService_CurrentProjectChanged);
       projectService.CurrentProjectPostChanged +=new EventHandler<CurrentProjectChangedEventArgs>(ProjectService_CurrentProjectPostChanged);
       // A project may already be open when the watcher is created. If so, it is watched at once,
       // since no changed event will arrive for it.
@@ -166,7 +166,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
 
 
     /// project is closing
-    private void projectManager_CurrentProjectChanging(object sender, EventArgs e)
+    private void ProjectService_CurrentProjectChanging(object sender, EventArgs e)
     {
       // Every layer is reported as deselected, whatever its IsSelected state, before
       // ProjectChanging is raised. Listeners can then clear their selection state while the old
@@ -189,7 +189,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
     }
 
     /// switched to another project (we get these events only AFTER the new project is loaded)
-    private void projectManager_CurrentProjectChanged(object sender, CurrentProjectChangedEventArgs e)
+    private void ProjectService_CurrentProjectChanged(object sender, CurrentProjectChangedEventArgs e)
     {
       // The old project is unwatched before the new one is watched, so no handler stays attached
       // to the closed project's layers.
@@ -217,7 +217,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
         // notify of all selected layers and tiles gaining their selection
         IEnumerable<ILayer> allLayers = project.AllLayers<ILayer>(true);
         // Every layer of the new project is reported as selected, whatever its IsSelected state.
-        // This mirrors the blanket deselection in projectManager_CurrentProjectChanging.
+        // This mirrors the blanket deselection in ProjectService_CurrentProjectChanging.
         foreach (ILayer layer in allLayers)
         {
           OnSelectedItemChanged(layer, true);
@@ -283,7 +283,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
         // The holder is read after the property has already changed, so this is the new holder. It
         // gets the FiducialChanged subscription after HolderChanged has been raised, and the holder
         // it replaces loses its subscription.
-        HolderLayer previousHolder = projectService.CurrentProject != null ? projectService.CurrentProject.Holder : null;
+        HolderLayer newHolder = projectService.CurrentProject != null ? projectService.CurrentProject.Holder : null;
         var handler = HolderChanged;
         if (handler != null)
         {
@@ -292,7 +292,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
           handler(this, new HolderChangedEventArgs(projectService.CurrentProject.Holder, nameof(PerseusProject.Holder)));
         }
         this.UnwatchHolder(watchedHolder);
-        this.WatchHolder(previousHolder);
+        this.WatchHolder(newHolder);
       }
       if (args.PropertyName == nameof(PerseusProject.CurrentLayer))
       {
@@ -339,9 +339,9 @@ namespace Rendario.Applications.Perseus.ProjectManager
       // re-added in the same change stays subscribed once.
       if (e.OldItems != null)
       {
-        foreach (TileData query in e.OldItems)
+        foreach (TileData oldItem in e.OldItems)
         {
-          query.PropertyChanged -= new PropertyChangedEventHandler(tile_PropertyChanged);
+          oldItem.PropertyChanged -= new PropertyChangedEventHandler(tile_PropertyChanged);
         }
       }
       if (e.NewItems != null)
