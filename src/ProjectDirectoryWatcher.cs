@@ -235,10 +235,10 @@ namespace Rendario.Applications.Perseus.ProjectManager
         /// <param name="target"></param>
         private void RenameDirectory(string source, string target)
         {
-            var currentProject = this.projectService.CurrentProject.FileSystemLocation;
+            var projectLocation = this.projectService.CurrentProject.FileSystemLocation;
             //newPath
-            var targetDirectory = Path.Combine(currentProject, target);
-            var sourceDirectory = Path.Combine(currentProject, source);
+            var targetDirectory = Path.Combine(projectLocation, target);
+            var sourceDirectory = Path.Combine(projectLocation, source);
 
             if (Directory.Exists(sourceDirectory))
             {
@@ -259,23 +259,23 @@ namespace Rendario.Applications.Perseus.ProjectManager
         /// <param name="target"></param>
         private void MoveFile(string source, string target)
         {
-            var currentProject = this.projectService.CurrentProject.FileSystemLocation;
+            var projectLocation = this.projectService.CurrentProject.FileSystemLocation;
 
             //newPath
-            var targetDirectory = Path.Combine(currentProject, target);
-            var sourceDirectory = Path.Combine(currentProject, source);
+            var targetDirectory = Path.Combine(projectLocation, target);
+            var sourceFile = Path.Combine(projectLocation, source);
 
             //check if folder exists
             if (!Directory.Exists(targetDirectory))
                 Directory.CreateDirectory(targetDirectory);
 
-            if (File.Exists(sourceDirectory))
+            if (File.Exists(sourceFile))
             {
-                File.Move(sourceDirectory, Path.Combine(targetDirectory, Path.GetFileName(sourceDirectory)));
+                File.Move(sourceFile, Path.Combine(targetDirectory, Path.GetFileName(sourceFile)));
                 //cleanup src folder
-                if (!Directory.GetFiles(Path.GetDirectoryName(sourceDirectory)).Any())
+                if (!Directory.GetFiles(Path.GetDirectoryName(sourceFile)).Any())
                 {
-                    Directory.Delete(Path.GetDirectoryName(sourceDirectory));
+                    Directory.Delete(Path.GetDirectoryName(sourceFile));
                 }
             }
         }
