@@ -474,9 +474,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
 
             while (tasks.Count > 0)
             {
-                var tasksArray = tasks.ToArray();
-
-                var index = Task.WaitAny(tasksArray);
+                var index = Task.WaitAny(tasks.ToArray());
 
                 var kvp = tasks[index].Result;
                 if (kvp.HasValue)
