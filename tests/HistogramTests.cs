@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Rendario.Applications.Perseus.Tests
 {
-    /// <summary>Job 11: one histogram per channel, saved under the project's MetaData folder.</summary>
+    /// <summary>One histogram per channel, saved under the project's MetaData folder.</summary>
     public class HistogramTests
     {
         private static TileLayer AddTileLayer(ILayerGroup group, string name, int channels)

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Rendario.Applications.Perseus.Tests
 {
-    /// <summary>Jobs 7, 8 and 9: import and duplicate, copy, delete, and lock files.</summary>
+    /// <summary>Import and duplicate, copy, delete, and lock files.</summary>
     public class ImportCopyDeleteTests
     {
         /// <summary>Creates "Original", then "Other" (current), and copies Original's folder to copyName.</summary>

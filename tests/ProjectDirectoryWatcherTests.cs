@@ -7,7 +7,7 @@ using static Rendario.Applications.Perseus.Tests.LayerTree;
 
 namespace Rendario.Applications.Perseus.Tests
 {
-    /// <summary>Job 13: layer folders on disk follow renames and moves.</summary>
+    /// <summary>Layer folders on disk follow renames and moves.</summary>
     public class ProjectDirectoryWatcherTests
     {
         /// <summary>

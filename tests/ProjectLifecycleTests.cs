@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Rendario.Applications.Perseus.Tests
 {
-    /// <summary>Jobs 1-5 and 10: start, create, save, read, open and the project history.</summary>
+    /// <summary>Start, create, save, read, open and the project history.</summary>
     public class ProjectLifecycleTests
     {
         private static void WriteLock(string projectFolder, string content)

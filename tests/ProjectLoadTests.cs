@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Rendario.Applications.Perseus.Tests
 {
-    /// <summary>Job 6: open in the background, with the upgrades of older project files.</summary>
+    /// <summary>Open in the background, with the upgrades of older project files.</summary>
     public class ProjectLoadTests
     {
         private static readonly Guid ChannelGuid = new Guid("87afc2ee-dba6-4ec6-8cd8-b22e26b19c36");

@@ -9,7 +9,7 @@ using static Rendario.Applications.Perseus.Tests.LayerTree;
 
 namespace Rendario.Applications.Perseus.Tests
 {
-    /// <summary>Job 12: the project watcher relays the open project's changes.</summary>
+    /// <summary>The project watcher relays the open project's changes.</summary>
     public class ProjectWatcherTests
     {
         [Fact]
