@@ -239,48 +239,7 @@ namespace Rendario.Applications.Perseus.ProjectManager
 
             if (found)
             {
-                var directoryPath = Path.Combine(rootDirectory, targetGuid.ToString("D"));
-                if (!Directory.Exists(directoryPath))
-                {
-                    Directory.CreateDirectory(directoryPath);
-                }
-                // The histogram is serialized to a temp file first, so a failed write leaves the
-                // current histogram.xml as it was.
-                var tempFile = Path.GetTempFileName();
-                var filepath = Path.Combine(directoryPath, histogramFile);
-                var backupFile = filepath + "backup";
-
-                try
-                {
-                    using (var fs = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
-                    {
-                        DataContractSerializer.Serialize(fs, histogram);
-                        fs.Flush();
-                        // The stream must be closed before the temp file is moved; later Dispose on
-                        // a closed stream does nothing.
-                        fs.Close();
-
-                        if (File.Exists(backupFile))
-                        {
-                            File.Delete(backupFile);
-                        }
-
-                        if (File.Exists(filepath))
-                        {
-                            File.Move(filepath, backupFile);
-                        }
-                        File.Move(tempFile, filepath);
-                    }
-                }
-                finally
-                {
-                    // The temp file is left behind only when writing or a move failed; it is
-                    // always removed here.
-                    if (File.Exists(tempFile))
-                    {
-                        File.Delete(tempFile);
-                    }
-                }
+                WriteHistogramFile(histogram, Path.Combine(rootDirectory, targetGuid.ToString("D")));
                 return true;
             }
             Properties.Log.Error("Source histogram not found");
@@ -328,48 +287,57 @@ namespace Rendario.Applications.Perseus.ProjectManager
         {
             foreach (var kvp in histogramList)
             {
-                var directory = Path.Combine(directoryPath, kvp.Key.ToString("D"));
-                if (!Directory.Exists(directory))
-                {
-                    Directory.CreateDirectory(directory);
-                }
-                var filepath = Path.Combine(directory, histogramFile);
-                var backupFile = filepath + "backup";
-                var tempFile = Path.GetTempFileName();
-
-                try
-                {
-                    using (var fs = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
-                    {
-                        DataContractSerializer.Serialize(fs, kvp.Value);
-                        fs.Flush();
-                        fs.Close();
-                    }
-
-                    if (File.Exists(backupFile))
-                    {
-                        File.Delete(backupFile);
-                    }
-
-                    if (File.Exists(filepath))
-                    {
-                        File.Move(filepath, backupFile);
-                    }
-                    File.Move(tempFile, filepath);
-                }
-                finally
-                {
-                    // The temp file is left behind only when writing or a move failed; it is
-                    // always removed here.
-                    if (File.Exists(tempFile))
-                    {
-                        File.Delete(tempFile);
-                    }
-                }
+                WriteHistogramFile(kvp.Value, Path.Combine(directoryPath, kvp.Key.ToString("D")));
 
                 // Cleared only after the file is in place; a failure earlier leaves the histogram
                 // dirty, so the next save tries again.
                 kvp.Value.IsDirty = false;
+            }
+        }
+
+        /// <summary>
+        /// Writes the histogram to histogram.xml in the directory through a temp file first, so a
+        /// failed write leaves the current file as it was: the old backup is deleted, the current
+        /// file becomes the backup, then the temp file is moved into place. The temp file is
+        /// removed when writing or a move failed.
+        /// </summary>
+        private static void WriteHistogramFile(Histogram histogram, string directory)
+        {
+            if (!Directory.Exists(directory))
+            {
+                Directory.CreateDirectory(directory);
+            }
+            var filepath = Path.Combine(directory, histogramFile);
+            var backupFile = filepath + "backup";
+            var tempFile = Path.GetTempFileName();
+
+            try
+            {
+                using (var fs = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
+                {
+                    DataContractSerializer.Serialize(fs, histogram);
+                    fs.Flush();
+                    // The stream must be closed before the temp file is moved.
+                    fs.Close();
+                }
+
+                if (File.Exists(backupFile))
+                {
+                    File.Delete(backupFile);
+                }
+
+                if (File.Exists(filepath))
+                {
+                    File.Move(filepath, backupFile);
+                }
+                File.Move(tempFile, filepath);
+            }
+            finally
+            {
+                if (File.Exists(tempFile))
+                {
+                    File.Delete(tempFile);
+                }
             }
         }
 
